@@ -503,7 +503,7 @@ namespace Zaldalia
             SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged;
 
             // Release the WebView2 user data folder's file locks eagerly
-            try { ((System.Windows.Interop.HwndHost)webView)?.Dispose(); }
+            try { webView?.Dispose(); }
             catch (Exception ex) { Logger.Warn("Could not dispose the WebView2 cleanly: " + ex.Message); }
 
             _smallIcon?.Dispose();
